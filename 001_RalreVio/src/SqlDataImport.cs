@@ -69,7 +69,7 @@ namespace RalreVio
             tables[1] = "parents";
             tables[2] = "staff";
             tables[3] = "classes";
-            tables[4] = "supervisions";
+            tables[4] = "memberships";
 
             // The same connection string is rebuilt in every method, so a change here must be
             // repeated in the others.
@@ -183,10 +183,56 @@ namespace RalreVio
 
         private void ImportMemberships(DataSet dsMemberships)
         {
+            ImportRowsSql(dsMemberships, "memberships", new string[] { "multiple_id_a", "multiple_id_b", "multiple_id_c", "main_teacher_id", "student_id", "start_date", "end_date", "base_group_id", "class_name", "class_description" },
+                new string[] { "multiple_id_a", "multiple_id_b", "multiple_id_c", "main_teacher_id", "student_id", "base_group_id" });
         }
 
         private void ImportParents(DataSet dsParents)
         {
+            ImportRowsSql(dsParents, "parents", new string[] { "multiple_id_a", "multiple_id_b", "multiple_id_c", "student_id", "last_name", "first_name", "parent_email", "relationship", "parent_id" },
+                new string[] { "multiple_id_a", "multiple_id_b", "multiple_id_c", "student_id", "parent_id" });
+        }
+
+        /// <summary>
+        /// Inserts each row of the first table into 'table', one statement per row, reading the row
+        /// by position in the order of 'columns'. The values of 'integerColumns' are converted to
+        /// integers, an empty one to NULL. A row that cannot be converted or inserted is reported
+        /// and skipped.
+        /// </summary>
+        private void ImportRowsSql(DataSet dataSet, string table, string[] columns, string[] integerColumns)
+        {
+            string sqlQuery = string.Format("INSERT INTO {0} ({1}) VALUES (@{2});", table, string.Join(", ", columns), string.Join(", @", columns));
+            string dbString = "Data Source=" + dbDirectory + "\\" + dbFileName + ";Version=3;";
+
+            using (m_dbConnection = new SQLiteConnection(dbString))
+            {
+                m_dbConnection.Open();
+
+                foreach (DataRow row in dataSet.Tables[0].Rows)
+                {
+                    using (sql_cmd = new SQLiteCommand(sqlQuery, m_dbConnection))
+                    {
+                        try
+                        {
+                            for (int i = 0; i < columns.Length; i++)
+                            {
+                                object value = row[i];
+                                if (Array.IndexOf(integerColumns, columns[i]) >= 0)
+                                {
+                                    value = (Convert.ToString(value) == "") ? (object)DBNull.Value : Convert.ToInt32(value);
+                                }
+                                sql_cmd.Parameters.AddWithValue("@" + columns[i], value);
+                            }
+                            sql_cmd.ExecuteNonQuery();
+                        }
+                        catch (Exception exc)
+                        {
+                            Console.WriteLine("Unable to import a {0} record returned from SIS.", table);
+                            Console.WriteLine(exc.Message);
+                        }
+                    }
+                }
+            }
         }
 
         /// <summary>
@@ -341,6 +387,8 @@ namespace RalreVio
 
         private void ImportClassesSql(DataSet dsClasses)
         {
+            ImportRowsSql(dsClasses, "classes", new string[] { "primary_id", "class_name", "class_description", "main_teacher_id", "base_group_id" },
+                new string[] { "primary_id", "main_teacher_id", "base_group_id" });
         }
 
         private void ImportSupervisionsSql(DataSet dsSupervisions)
@@ -349,6 +397,8 @@ namespace RalreVio
 
         private void ImportStaffSql(DataSet dsStaff)
         {
+            ImportRowsSql(dsStaff, "staff", new string[] { "primary_id", "last_name", "first_name", "staff_id", "staff_work_email", "email_address", "location" },
+                new string[] { "primary_id", "staff_id" });
         }
 
         /// <summary>

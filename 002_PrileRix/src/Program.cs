@@ -36,7 +36,7 @@ namespace PrileRix
 
             // When parsing fails, the parser has already reported the problem, and the program
             // exits with 0 rather than an error code.
-            if(!CommandLine.Parser.Default.ParseArguments(args,xOptions))
+            if(CommandLine.Parser.Default.ParseArguments(() => xOptions, args).Tag != CommandLine.ParserResultType.Parsed)
             {
                 return 0;
             }

@@ -12,7 +12,6 @@ namespace RalreVio
     public class Export
     {
         Dictionary<string, string> dictOptions;
-        Dictionary<string, bool> dictBool;
         Dictionary<string, string> dictReports;
 
         public XmlDocument xmlDocOutput;
@@ -39,7 +38,6 @@ namespace RalreVio
         public Export(Dictionary<string, string> dictOptions, Dictionary<string, bool> dictBool, Dictionary<string, string> dictReports)
         {
             this.dictOptions = dictOptions;
-            this.dictBool = dictBool;
             this.dictReports = dictReports;
         }
 

@@ -241,8 +241,8 @@ namespace RalreVio
         /// </summary>
         private void ImportStudentsSql(DataSet dtStudents)
         {
-            // These are declared outside the loop, so a value not reassigned for a row keeps the
-            // value from the row before.
+            // These are declared outside the loop. A row whose values cannot be read is skipped, so
+            // it never runs with the values of the row before.
             int primaryId = -1;
             int studentId = -1;
             string grade = "";
@@ -266,6 +266,7 @@ namespace RalreVio
                 catch (Exception e)
                 {
                     Console.WriteLine(e.Message);
+                    throw;
                 }
 
                 //Drill down thru the DataSet and obtain values from dtStudents row for each column.
@@ -277,8 +278,9 @@ namespace RalreVio
                     try
                     {
                         // Columns are read by position, so the element order in the report XML
-                        // decides what each value means. Index 7 is the email type and index 6 is
-                        // the location, out of sequence with the others.
+                        // decides what each value means. Index 6 is the address of the email type
+                        // (Home, Work or Other) at index 7. The statements below store the address
+                        // in that type's column and the type in the location column.
                         primaryId = Convert.ToInt32(dtStudents.Tables[0].Rows[i].ItemArray[0]);
                         lastName = Convert.ToString(dtStudents.Tables[0].Rows[i].ItemArray[1]);
                         firstName = Convert.ToString(dtStudents.Tables[0].Rows[i].ItemArray[2]);
@@ -293,6 +295,7 @@ namespace RalreVio
                     {
                         Console.WriteLine("Unable to parse the student record returned from SIS.");
                         Console.WriteLine(exc.Message);
+                        continue;
                     }
 
                     //Check for presence of studentID and build query to either insert or update a record.

@@ -56,7 +56,8 @@ namespace PrileRix
             #region Logging
             if (xOptions._log)
             {
-                // Check for existing log file.
+                // Check for existing log file. Its folder is made on the first run.
+                Directory.CreateDirectory(xDataPath);
                 logInput = new FileInfo(xlogFile);
                 // Deleting the old log means each run's log holds only that run's messages.
                 if (logInput.Exists)

@@ -28,7 +28,6 @@ namespace PrileRix.Tests
             if (Directory.Exists(ProgramFolder))
                 Directory.Delete(ProgramFolder, true);
             Directory.CreateDirectory(ProgramFolder);
-            Directory.CreateDirectory("/usr/share/Ralrevio");
             File.Copy(Path.Combine(OutputFolder, "DraroVex", "lsreports.rptdef"), ProgramFolder + "/lsreports.rptdef");
             settings.Load(Path.Combine(OutputFolder, "DraroVex", "settings.xml"));
             Set("Server", OutputFolder);
@@ -125,12 +124,18 @@ namespace PrileRix.Tests
         [Fact]
         public void LogStartsAnewAndHoldsTheReportThatFailed()
         {
+            // The first run with --log makes the log's folder.
+            if (Directory.Exists("/usr/share/Ralrevio"))
+                Directory.Delete("/usr/share/Ralrevio", true);
+            string output;
+            Assert.Equal(0, Run(out output, "--console", "--log"));
+            Assert.True(File.Exists("/usr/share/Ralrevio/lssims.log"), output);
+
             File.WriteAllText("/usr/share/Ralrevio/lssims.log", "an earlier run");
             XmlElement report = settings.CreateElement("report");
             report.SetAttribute("name", "LS Unknown");
             report.InnerText = "LSunknown.xml";
             settings.SelectSingleNode("/settings/reports").PrependChild(report);
-            string output;
 
             Assert.Equal(0, Run(out output, "--console", "--log"));
             string log = File.ReadAllText("/usr/share/Ralrevio/lssims.log");

@@ -75,7 +75,7 @@ namespace PrileRix
 
             // Console mode is recorded for the Export code and the form, which read it from
             // InputSettings rather than from xOptions.
-            InputSettings.dictBool["bConsole"] = (xOptions._console) ? true : false;
+            InputSettings.dictBool["bConsole"] = xOptions._console;
             // The share is used only if credentials are found later in console mode.
             InputSettings.dictBool["bRocketShare"] = false; //By default, the report is not saved on the Rocket Share
 
@@ -109,7 +109,7 @@ namespace PrileRix
 
             #region Parse Settings XML
             //Parse the XML settings input file into options, reports, shares, and credentials settings
-            if (xSettingsFileExists == true)
+            if (xSettingsFileExists)
             {
                 xmlSettingsDoc = new System.Xml.XmlDocument();
                 try
@@ -183,7 +183,7 @@ namespace PrileRix
                 // Check to see if we have been given some destinations.
                 if (
                         (InputSettings.dictOptions["ExportDataPath"] == null || InputSettings.dictOptions["ExportDataPath"] == "")
-                        & InputSettings.dictOptions["RocketAddress"] == "" && xOptions._console
+                        && InputSettings.dictOptions["RocketAddress"] == "" && xOptions._console
                     )
                 {
                     Console.WriteLine("No export location specified in XML settings. Exiting.");
@@ -212,11 +212,9 @@ namespace PrileRix
                 // verify that we have the complete collection for use with
                 // the report engine.
                 // ========================================================
-                bool missingSettings = verifySettings(InputSettings.dictOptions);
+                bool settingsComplete = verifySettings(InputSettings.dictOptions);
 
-                // verifySettings returns true when every required key is present, so a false
-                // result here means at least one key is absent.
-                if (!missingSettings)
+                if (!settingsComplete)
                 {
                     Console.WriteLine("Missing settings to run Reports. Exiting.");
                     if (InputSettings.dictBool["bLog"])
@@ -297,28 +295,25 @@ namespace PrileRix
                 string xOutputPath = "";
                 string xRocketPath = InputSettings.dictOptions["RocketAddress"];
                 // Initialize the SQLite
-                var sqlSrvr = new SqlDataImport(xsimsPath, xSqliteDB);
+                var sqlImport = new SqlDataImport(xsimsPath, xSqliteDB);
                 // Order matters here. The database file must exist before its data is cleared, and
                 // the tables are created after that, so every run starts from empty tables before
                 // any report is imported.
-                sqlSrvr.createDBfile();
-                sqlSrvr.DeleteDBdata();
-                sqlSrvr.CreateTableSql();
+                sqlImport.createDBfile();
+                sqlImport.DeleteDBdata();
+                sqlImport.CreateTableSql();
 
                 // Loop through reports to be RUN
                 foreach (KeyValuePair<string, string> pair in LSexport.ReportsToRun)
                 {
-                    // Initialize outputDoc
-                    xmlDocOutput = null;
-
                     // Create report output
-                    Console.WriteLine("Running report: " + pair.Key.ToString());
+                    Console.WriteLine("Running report: " + pair.Key);
                     // Execute each report
-                    if (!LSexport.GenerateReports(pair.Key.ToString()))
+                    if (!LSexport.GenerateReports(pair.Key))
                     {
                         // A failed report is logged and skipped, and the remaining reports still
                         // run.
-                        string logStatment = string.Format("Error running {0} Detail: {1}", pair.Key.ToString(), SIMSReportingEngine.ReportingEngine.ErrorMessage);
+                        string logStatment = string.Format("Error running {0} Detail: {1}", pair.Key, SIMSReportingEngine.ReportingEngine.ErrorMessage);
                         Console.WriteLine(logStatment);
                         if (InputSettings.dictBool["bLog"])
                             logWrite(logInput, logStatment);
@@ -332,7 +327,7 @@ namespace PrileRix
                     // checked separately.
                     if (xmlDocOutput == null)
                     {
-                        string logStatment = string.Format("*** Error generating report {0}. ***", pair.Key.ToString());
+                        string logStatment = string.Format("*** Error generating report {0}. ***", pair.Key);
                         Console.WriteLine(logStatment);
                         if (InputSettings.dictBool["bLog"])
                             logWrite(logInput, logStatment);
@@ -344,11 +339,11 @@ namespace PrileRix
                     {
                         // An import failure is logged but does not skip the report. The XML output
                         // is still saved below.
-                        sqlSrvr.SqlPopulate(xmlDocOutput, pair.Value);
+                        sqlImport.SqlPopulate(xmlDocOutput, pair.Value);
                     }
                     catch (Exception e)
                     {
-                        string logStatment = "Error imporing report " + pair.Key.ToString() + " to SQLite DB.";
+                        string logStatment = "Error imporing report " + pair.Key + " to SQLite DB.";
                         Console.WriteLine(logStatment);
                         Console.WriteLine(e.Message);
                         if (InputSettings.dictBool["bLog"])
@@ -359,8 +354,7 @@ namespace PrileRix
                     if (pair.Value == "LSstudents.xml")
                     {
                         //Generate a dataset report based on the DB
-                        xmlDocOutput = null;
-                        xmlDocOutput = sqlSrvr.StudentReportGenerator(pair.Value, InputSettings.dictOptions["EmailLocationReport"]);
+                        xmlDocOutput = sqlImport.StudentReportGenerator(pair.Value, InputSettings.dictOptions["EmailLocationReport"]);
 
                         // A null rebuilt document means the student report is not saved at all,
                         // not even the version returned by the engine.
@@ -379,7 +373,7 @@ namespace PrileRix
                     if (InputSettings.dictBool["bRocketShare"])
                     {
                         // Write out current report to Rocket Share
-                        xOutputPath = Path.Combine(xRocketPath, pair.Value.ToString());
+                        xOutputPath = Path.Combine(xRocketPath, pair.Value);
                         try
                         {
                             xmlDocOutput.Save(xOutputPath);
@@ -387,7 +381,7 @@ namespace PrileRix
                         }
                         catch (Exception e)
                         {
-                            string logStatment = string.Format("Error writing report {0} to Rocket.", pair.Value.ToString());
+                            string logStatment = string.Format("Error writing report {0} to Rocket.", pair.Value);
                             Console.WriteLine(logStatment);
                             Console.WriteLine(" Detail: {0}", e.Message);
                             if (InputSettings.dictBool["bLog"])
@@ -399,7 +393,7 @@ namespace PrileRix
                     else
                     {
                         //Save output file into export path
-                        xOutputPath = Path.Combine(InputSettings.dictOptions["ExportDataPath"], pair.Value.ToString());
+                        xOutputPath = Path.Combine(InputSettings.dictOptions["ExportDataPath"], pair.Value);
                         // If the export folder cannot be created, the whole run stops. A failed
                         // save of a single report only logs and moves on to the next one.
                         if (!Directory.Exists(InputSettings.dictOptions["ExportDataPath"]))

@@ -117,10 +117,7 @@ namespace RalreVio
                 //Attempt the command to create the database table if it does not already exist.
                 foreach (string table in tables)
                 {
-                    string sqlQueryCreate = table;
-
-
-                    sql_cmd = new SQLiteCommand(sqlQueryCreate, m_dbConnection);
+                    sql_cmd = new SQLiteCommand(table, m_dbConnection);
                     sql_cmd.ExecuteNonQuery();
                 }
 
@@ -239,7 +236,7 @@ namespace RalreVio
         /// Inserts a new student or updates one email column of an existing student, one statement
         /// per row of the first table.
         /// </summary>
-        private void ImportStudentsSql(DataSet dtStudents)
+        private void ImportStudentsSql(DataSet dsStudents)
         {
             // These are declared outside the loop. A row whose values cannot be read is skipped, so
             // it never runs with the values of the row before.
@@ -250,9 +247,8 @@ namespace RalreVio
             string firstName = "";
             string sqlQuery = "";
             string email = "";
-            List<string> emailAddresses = new List<string>();
             string emailType = "";
-            string location = "";
+            string emailAddress = "";
 
             string dbString = "Data Source=" + dbDirectory + "\\" + dbFileName + ";Version=3;";
 
@@ -269,8 +265,8 @@ namespace RalreVio
                     throw;
                 }
 
-                //Drill down thru the DataSet and obtain values from dtStudents row for each column.
-                for (int i = 0; i <= dtStudents.Tables[0].Rows.Count - 1; i++)
+                //Drill down thru the DataSet and obtain values from dsStudents row for each column.
+                for (int i = 0; i <= dsStudents.Tables[0].Rows.Count - 1; i++)
                 {
                     // The query is cleared each row so a row with no matching email type never
                     // reruns the previous row's statement.
@@ -279,16 +275,17 @@ namespace RalreVio
                     {
                         // Columns are read by position, so the element order in the report XML
                         // decides what each value means. Index 6 is the address of the email type
-                        // (Home, Work or Other) at index 7. The statements below store the address
-                        // in that type's column and the type in the location column.
-                        primaryId = Convert.ToInt32(dtStudents.Tables[0].Rows[i].ItemArray[0]);
-                        lastName = Convert.ToString(dtStudents.Tables[0].Rows[i].ItemArray[1]);
-                        firstName = Convert.ToString(dtStudents.Tables[0].Rows[i].ItemArray[2]);
-                        grade = Convert.ToString(dtStudents.Tables[0].Rows[i].ItemArray[3]);
-                        email = Convert.ToString(dtStudents.Tables[0].Rows[i].ItemArray[4]);
-                        studentId = Convert.ToInt32(dtStudents.Tables[0].Rows[i].ItemArray[5]);
-                        emailType = Convert.ToString(dtStudents.Tables[0].Rows[i].ItemArray[7]);
-                        location = Convert.ToString(dtStudents.Tables[0].Rows[i].ItemArray[6]);
+                        // (Home, Work or Other) at index 7. The statements below bind the address as
+                        // @location and store it in that type's column, and the type in the location
+                        // column.
+                        primaryId = Convert.ToInt32(dsStudents.Tables[0].Rows[i].ItemArray[0]);
+                        lastName = Convert.ToString(dsStudents.Tables[0].Rows[i].ItemArray[1]);
+                        firstName = Convert.ToString(dsStudents.Tables[0].Rows[i].ItemArray[2]);
+                        grade = Convert.ToString(dsStudents.Tables[0].Rows[i].ItemArray[3]);
+                        email = Convert.ToString(dsStudents.Tables[0].Rows[i].ItemArray[4]);
+                        studentId = Convert.ToInt32(dsStudents.Tables[0].Rows[i].ItemArray[5]);
+                        emailType = Convert.ToString(dsStudents.Tables[0].Rows[i].ItemArray[7]);
+                        emailAddress = Convert.ToString(dsStudents.Tables[0].Rows[i].ItemArray[6]);
 
                     }
                     catch (Exception exc)
@@ -362,7 +359,7 @@ namespace RalreVio
                             sql_cmd.Parameters.AddWithValue("@firstName", firstName);
                             sql_cmd.Parameters.AddWithValue("@grade", grade);
                             sql_cmd.Parameters.AddWithValue("@email", email);
-                            sql_cmd.Parameters.AddWithValue("@location", location);
+                            sql_cmd.Parameters.AddWithValue("@location", emailAddress);
                             sql_cmd.Parameters.AddWithValue("@emailType", emailType);
                             sql_cmd.ExecuteNonQuery();
                             sql_cmd.Dispose();
@@ -600,16 +597,16 @@ namespace RalreVio
                     ds.WriteXml(writer, System.Data.XmlWriteMode.WriteSchema);
 
                     //sw.ToString shows all the nice xml that has been formatted according to the writer specifications above.
-                    string query = sw.ToString();
+                    string xmlText = sw.ToString();
 
                     //replace all 'Table' tags with 'Record' tags to comply with the Skyline xml template.
-                    query = query.Replace("\"Table\"", "\"Record\"");
+                    xmlText = xmlText.Replace("\"Table\"", "\"Record\"");
                     // This matches plain text, so any element whose name ends in "Table" is also
                     // renamed, in both opening and closing tags.
-                    query = query.Replace("Table>", "Record>");
+                    xmlText = xmlText.Replace("Table>", "Record>");
 
                     //Load that result back into a xmlDocument.
-                    doc.LoadXml(query);
+                    doc.LoadXml(xmlText);
 
                     return doc;
                 }
